@@ -62,7 +62,7 @@ public sealed class CardEffectPropagateStatusesInRoom : CardEffectBase
 
         CharacterState.AddStatusEffectParams addParams = default;
         using (UsingGenericPoolObject<CharacterState.AddStatusEffectParams> usingParams =
-                   GenericPools.Get<CharacterState.AddStatusEffectParams>(ref addParams))
+                   GenericPools.Get<CharacterState.AddStatusEffectParams>(out addParams))
         {
             addParams.ApplyEffectParams<CardEffectPropagateStatusesInRoom>(cardEffectState, cardEffectParams);
             foreach (CharacterState member in living)
