@@ -111,12 +111,7 @@ public class PropDescription
 {
     public PropDescription(string displayName, string tooltip, string[] options = null, bool isAdvanced = false)
     {
-        DisplayName = displayName;
-        Tooltip = tooltip;
     }
-
-    public string DisplayName { get; }
-    public string Tooltip { get; }
 }
 
 public class PropDescriptions : Dictionary<string, PropDescription>

@@ -38,7 +38,7 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
+        public override bool Equals(object other) => other is Object o && this == o;
 
         public override int GetHashCode() => base.GetHashCode();
 
@@ -593,8 +593,6 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
-
-        internal byte[] pixels;
     }
 
     public static class ImageConversion
@@ -607,7 +605,6 @@ namespace UnityEngine
                 var image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
                 tex.width = image.Width;
                 tex.height = image.Height;
-                tex.pixels = image.Data;
                 return true;
             }
             catch (Exception)
