@@ -121,7 +121,6 @@ public class PropDescriptions : Dictionary<string, PropDescription>
 public enum CardEffectFieldNames
 {
     ParamInt,
-    Param_Int = ParamInt,
 }
 
 public enum RelicEffectFieldNames
@@ -354,6 +353,10 @@ public class EndOfTurnRelicEffectParams
 {
 }
 
+public class StartOfCombatRelicEffectParams
+{
+}
+
 public interface ICardPlayedRelicEffect
 {
     bool TestEffectOnCardPlayed(CardPlayedRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers);
@@ -364,6 +367,12 @@ public interface ITurnPhaseEndOfTurnRelicEffect
 {
     bool TestEffectEndOfTurn(EndOfTurnRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers);
     IEnumerator ApplyEffectEndOfTurn(EndOfTurnRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers);
+}
+
+public interface IStartOfCombatRelicEffect
+{
+    bool TestEffectStartOfCombat(StartOfCombatRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers);
+    IEnumerator ApplyEffectStartOfCombat(StartOfCombatRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers);
 }
 
 public abstract class RoomStateModifierBase

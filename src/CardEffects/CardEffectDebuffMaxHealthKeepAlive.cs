@@ -11,7 +11,7 @@ namespace NightmareClan.Plugin.CardEffects
         public override PropDescriptions CreateEditorInspectorDescriptions()
         {
             var d = new PropDescriptions();
-            d[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.Param_Int)] = new PropDescription("Debuff Amount (health is never reduced below 1)", "");
+            d[CardEffectFieldNamesHelper.GetFieldName(CardEffectFieldNames.ParamInt)] = new PropDescription("Debuff Amount (health is never reduced below 1)", "");
             return d;
         }
 

@@ -29,7 +29,11 @@ namespace NightmareClan.Plugin.Common
                 // The 2×2 size is only a starting size. LoadImage replaces it with the PNG's own
                 // dimensions. There are no mipmaps.
                 var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                ImageConversion.LoadImage(tex, File.ReadAllBytes(path));
+                if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path)))
+                {
+                    Plugin.Logger.LogWarning($"{logTag} 贴图加载失败 {path}");
+                    return null;
+                }
                 tex.filterMode = FilterMode.Bilinear;
                 tex.wrapMode = repeat ? TextureWrapMode.Repeat : TextureWrapMode.Clamp;
                 tex.name = textureName;

@@ -50,6 +50,8 @@ namespace NightmareClan.Plugin.Patches
             public RawImage Img;
             public RectTransform Rt;
             public float Speed, Base, Phase;
+            /// <summary>DialGears row of a dial gear; rows whose texture is missing are skipped.</summary>
+            public int Row;
         }
 
         private static Texture2D _gearA, _gearB, _plateTex, _dialTex, _hourTex, _minTex;
@@ -196,7 +198,7 @@ namespace NightmareClan.Plugin.Patches
                 if (img == null) continue;
                 // The direction sign is stored multiplied by 260. ClockRoutine divides it back
                 // out, so dial gears turn exactly as far as the hands.
-                var sp = new Spin { Img = img, Rt = img.rectTransform, Speed = DialGears[i, 3] * 260f, Base = 0.92f, Phase = i * 1.7f };
+                var sp = new Spin { Img = img, Rt = img.rectTransform, Speed = DialGears[i, 3] * 260f, Base = 0.92f, Phase = i * 1.7f, Row = i };
                 _dialGears.Add(sp);
                 _clockItems.Add(sp);
                 // This is only a provisional position. Layout replaces it with one scaled by the
@@ -246,7 +248,7 @@ namespace NightmareClan.Plugin.Patches
                 if (_clockRoot != null) _clockRoot.sizeDelta = new Vector2(cs, cs);
                 if (_plate != null) _plate.rectTransform.sizeDelta = new Vector2(cs, cs);
                 if (_dial != null) _dial.rectTransform.sizeDelta = new Vector2(cs, cs);
-                for (int i = 0; i < _dialGears.Count; i++) { float cp = DialGears[i, 2] * cs; _dialGears[i].Rt.sizeDelta = new Vector2(cp, cp); _dialGears[i].Rt.anchoredPosition = new Vector2(DialGears[i, 0], -DialGears[i, 1]) * cs; }
+                for (int i = 0; i < _dialGears.Count; i++) { int r = _dialGears[i].Row; float cp = DialGears[r, 2] * cs; _dialGears[i].Rt.sizeDelta = new Vector2(cp, cp); _dialGears[i].Rt.anchoredPosition = new Vector2(DialGears[r, 0], -DialGears[r, 1]) * cs; }
                 if (_handHour != null) _handHour.sizeDelta = new Vector2(cs, cs);
                 if (_handMin != null) _handMin.sizeDelta = new Vector2(cs, cs);
             }

@@ -87,6 +87,8 @@ public sealed class EnterDreamOverlay : MonoBehaviour
         {
             var i = Ensure();
             if (i == null) return;
+            // Without a face there is no smile, so the veil is neither raised nor held for one.
+            if (i._face == null || i._faceRect == null) return;
             // Plays within 0.6 s of the last smile are ignored rather than restarting it.
             if (Time.unscaledTime - i._lastSmileAt < 0.6f) return;
             i._lastSmileAt = Time.unscaledTime;

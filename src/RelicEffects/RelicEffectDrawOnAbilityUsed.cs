@@ -64,13 +64,13 @@ public sealed class RelicEffectDrawOnAbilityUsed : RelicEffectBase, ICardPlayedR
 /// <summary>
 /// 每回合第一张符合 param_card_type 的牌打出后 +<c>energy</c> 能量（默认 1）。
 /// </summary>
-public sealed class RelicEffectEnergyOnFirstCardTypeEachTurn : RelicEffectBase, ICardPlayedRelicEffect
+public sealed class RelicEffectEnergyOnFirstCardTypeEachTurn : RelicEffectBase, ICardPlayedRelicEffect, IStartOfCombatRelicEffect
 {
     private int energy = 1;
     private CardType cardType = CardType.Invalid;
     /// <summary>
-    /// int.MinValue serves as a "not yet fired" marker. It never equals a turn count, so the first
-    /// matching play in a combat passes.
+    /// int.MinValue serves as a "not yet fired" marker. It never equals a turn count, and it is
+    /// set again at the start of each combat, so the first matching play in a combat passes.
     /// </summary>
     private int lastTurn = int.MinValue;
 
@@ -129,6 +129,18 @@ public sealed class RelicEffectEnergyOnFirstCardTypeEachTurn : RelicEffectBase, 
         lastTurn = coreGameManagers.GetCombatManager().GetTurnCount();
         NotifyRelicTriggered(coreGameManagers.GetRelicManager(), null, string.Empty, false, 0f);
         coreGameManagers.GetPlayerManager().AddEnergy(energy, false);
+    }
+
+    public bool TestEffectStartOfCombat(StartOfCombatRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
+    {
+        return true;
+    }
+
+    public IEnumerator ApplyEffectStartOfCombat(StartOfCombatRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
+    {
+        // Turn counts start over in every combat, so last combat's turn must not block this one.
+        lastTurn = int.MinValue;
+        yield break;
     }
 }
 
