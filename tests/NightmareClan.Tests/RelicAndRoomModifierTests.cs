@@ -66,7 +66,7 @@ public class RelicAndRoomModifierTests
     public void EnergyOnFirstCardType_GrantsOncePerTurnForTheFilteredType()
     {
         var relic = Relic<RelicEffectEnergyOnFirstCardTypeEachTurn>(new RelicEffectData { paramInt = 1, paramCardType = CardType.Spell });
-        _game.combatManager.turnCount = 1;
+        _game.combatManager.turnCount = 3;
 
         CardPlayed(relic, Card(CardType.Monster));
         Assert.Equal(0, _game.playerManager.energy);
@@ -74,17 +74,17 @@ public class RelicAndRoomModifierTests
         CardPlayed(relic, Card());
         Assert.Equal(1, _game.playerManager.energy);
 
-        _game.combatManager.turnCount = 2;
+        _game.combatManager.turnCount = 4;
         CardPlayed(relic, Card());
         Assert.Equal(2, _game.playerManager.energy);
 
-        // The next combat's first Spell comes on turn 2, the turn the relic last fired on.
+        // The next combat's first Spell comes on turn 4, the turn the relic last fired on.
         var combatParams = new StartOfCombatRelicEffectParams();
         if (relic.TestEffectStartOfCombat(combatParams, _game))
         {
             EngineLoop.Run(relic.ApplyEffectStartOfCombat(combatParams, _game));
         }
-        _game.combatManager.turnCount = 2;
+        _game.combatManager.turnCount = 4;
         CardPlayed(relic, Card());
         Assert.Equal(3, _game.playerManager.energy);
     }
