@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 
 namespace NightmareClan.Plugin.CardEffects
 {
@@ -11,7 +12,7 @@ namespace NightmareClan.Plugin.CardEffects
         public override IEnumerator ApplyEffect(CardEffectState cardEffectState, CardEffectParams cardEffectParams, ICoreGameManagers coreGameManagers, ISystemManagers sysManagers)
         {
             var originalTargets = cardEffectParams.targets;
-            var nonBossTargets = new System.Collections.Generic.List<CharacterState>(originalTargets.Count);
+            var nonBossTargets = new List<CharacterState>(originalTargets.Count);
             foreach (var target in originalTargets)
             {
                 if (target != null && !target.IsAnyBoss())
@@ -38,7 +39,7 @@ namespace NightmareClan.Plugin.CardEffects
             yield break;
         }
 
-        private static IEnumerator RestoreTargetsAfter(CardEffectParams cardEffectParams, System.Collections.Generic.List<CharacterState> originalTargets, IEnumerator inner)
+        private static IEnumerator RestoreTargetsAfter(CardEffectParams cardEffectParams, List<CharacterState> originalTargets, IEnumerator inner)
         {
             try
             {

@@ -60,9 +60,8 @@ public sealed class CardEffectPropagateStatusesInRoom : CardEffectBase
         bool previewActive = coreGameManagers.GetSaveManager().PreviewMode || AnyPreviewActive(living);
         List<CharacterState.StatusEffectStack> stacks = new();
 
-        CharacterState.AddStatusEffectParams addParams = default;
-        using (UsingGenericPoolObject<CharacterState.AddStatusEffectParams> usingParams =
-                   GenericPools.Get<CharacterState.AddStatusEffectParams>(out addParams))
+        using (GenericPools.Get<CharacterState.AddStatusEffectParams>(
+                   out CharacterState.AddStatusEffectParams addParams))
         {
             addParams.ApplyEffectParams<CardEffectPropagateStatusesInRoom>(cardEffectState, cardEffectParams);
             foreach (CharacterState member in living)
@@ -116,8 +115,7 @@ public sealed class CardEffectPropagateStatusesInRoom : CardEffectBase
         if (card == null)
             return 0;
         int total = 0;
-        using (UsingGenericPoolObject<List<CardTraitState>> usingTraits =
-                   GenericPools.GetList<CardTraitState>(out List<CardTraitState> traits))
+        using (GenericPools.GetList<CardTraitState>(out List<CardTraitState> traits))
         {
             card.GetTraitStates(traits);
             foreach (CardTraitState trait in traits)

@@ -37,7 +37,7 @@ namespace NightmareClan.Plugin.Patches
             ICharacterManager characterManager,
             CardState playedCard,
             int playedRoomIndex,
-            System.Collections.Generic.List<CharacterState> overrideCharacterList)
+            List<CharacterState> overrideCharacterList)
         {
             try
             {

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Generic;
 using HarmonyLib;
 using NightmareClan.Plugin.Common;
 using UnityEngine;
@@ -21,7 +23,7 @@ namespace NightmareClan.Plugin.Patches
         private RectTransform _ringRoot, _clockRoot;
         private RawImage _plate, _dial;
         private RectTransform _handHour, _handMin;
-        private readonly System.Collections.Generic.List<Spin> _ring = new System.Collections.Generic.List<Spin>(), _dialGears = new System.Collections.Generic.List<Spin>(), _clockItems = new System.Collections.Generic.List<Spin>();
+        private readonly List<Spin> _ring = new List<Spin>(), _dialGears = new List<Spin>(), _clockItems = new List<Spin>();
         private float _ringAlpha, _ringTarget, _holdUntil;
         private bool _pendingHide;
         private Coroutine _clockRoutine;
@@ -291,7 +293,7 @@ namespace NightmareClan.Plugin.Patches
             catch (System.Exception e) { Plugin.Logger.LogWarning("[DreamMachine] Update 出错: " + e.Message); }
         }
 
-        private System.Collections.IEnumerator ClockRoutine()
+        private IEnumerator ClockRoutine()
         {
             if (_clockRoot == null) yield break;
 

@@ -24,8 +24,8 @@ internal static class EnterDreamFocusPatch
     /// <summary>
     /// Ref accessor to the private focusedCardState field, built once when the class initialises.
     /// </summary>
-    private static readonly HarmonyLib.AccessTools.FieldRef<CommonSelectionBehavior, CardState>
-        FocusedCard = HarmonyLib.AccessTools.FieldRefAccess<CommonSelectionBehavior, CardState>(
+    private static readonly AccessTools.FieldRef<CommonSelectionBehavior, CardState>
+        FocusedCard = AccessTools.FieldRefAccess<CommonSelectionBehavior, CardState>(
             "focusedCardState");
 
     private static bool Prepare() => Guard("FocusCardInternal");

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using NightmareClan.Plugin.Common;
@@ -206,7 +205,7 @@ public sealed class RelicEffectRemoveStatusAllFloorsEndOfTurn : RelicEffectBase,
         return false;
     }
 
-    public System.Collections.IEnumerator ApplyEffectEndOfTurn(EndOfTurnRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
+    public IEnumerator ApplyEffectEndOfTurn(EndOfTurnRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
     {
         if (string.IsNullOrEmpty(statusId) || coreGameManagers == null)
         {

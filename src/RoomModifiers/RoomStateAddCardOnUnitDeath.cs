@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using NightmareClan.Plugin.RoomModifiers;
 
 namespace NightmareClan.Plugin.RoomModifiers
 {
@@ -61,7 +60,7 @@ namespace NightmareClan.Plugin.RoomModifiers
             return null;
         }
 
-        public System.Collections.IEnumerator ApplyCharacterTriggerModification(
+        public IEnumerator ApplyCharacterTriggerModification(
             CharacterTriggerData.Trigger trigger,
             CharacterState affectedCharacter,
             CharacterState.FireTriggersData fireTriggersData,
