@@ -34,14 +34,14 @@ public sealed class CardEffectPropagateStatusesInRoom : CardEffectBase
             yield break;
 
         List<CharacterState> members = new();
-        List<CharacterState> one = new();
-        room.AddCharactersToList(one, Team.Type.Monsters, false, true);
-        members.AddRange(one);
+        List<CharacterState> teamMembers = new();
+        room.AddCharactersToList(teamMembers, Team.Type.Monsters, false, true);
+        members.AddRange(teamMembers);
         // AddCharactersToList fills the shared list, so it is cleared here to keep monsters from
         // being copied twice.
-        one.Clear();
-        room.AddCharactersToList(one, Team.Type.Heroes, false, true);
-        members.AddRange(one);
+        teamMembers.Clear();
+        room.AddCharactersToList(teamMembers, Team.Type.Heroes, false, true);
+        members.AddRange(teamMembers);
 
         // The HashSet drops a unit that appears twice, so it gains each status only once.
         HashSet<CharacterState> seen = new();

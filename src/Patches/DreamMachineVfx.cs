@@ -63,11 +63,11 @@ namespace NightmareClan.Plugin.Patches
         {
             try
             {
-                var o = Ensure();
-                if (o == null) return;
-                o._pendingHide = false;
-                o._ringTarget = 1f;
-                o._asleep = false;
+                var overlay = Ensure();
+                if (overlay == null) return;
+                overlay._pendingHide = false;
+                overlay._ringTarget = 1f;
+                overlay._asleep = false;
             }
             catch (System.Exception e) { Plugin.Logger.LogWarning("[DreamMachine] ShowRing 失败: " + e.Message); }
         }
@@ -77,12 +77,12 @@ namespace NightmareClan.Plugin.Patches
             try
             {
                 // Hiding never creates the overlay. Only ShowRing and PlayClock do.
-                var o = _inst;
-                if (o == null) return;
+                var overlay = _inst;
+                if (overlay == null) return;
                 // While the clock holds the ring, a hide is only flagged. Update applies it once
                 // unscaled time passes _holdUntil.
-                if (Time.unscaledTime < o._holdUntil) { o._pendingHide = true; return; }
-                o._ringTarget = 0f;
+                if (Time.unscaledTime < overlay._holdUntil) { overlay._pendingHide = true; return; }
+                overlay._ringTarget = 0f;
             }
             catch (System.Exception e) { Plugin.Logger.LogWarning("[DreamMachine] HideRing 失败: " + e.Message); }
         }
@@ -91,23 +91,23 @@ namespace NightmareClan.Plugin.Patches
         {
             try
             {
-                var o = Ensure();
-                if (o == null) return;
+                var overlay = Ensure();
+                if (overlay == null) return;
                 // Plays that come less than 0.9 s after the last accepted one are ignored. They do
                 // not restart the clock.
-                if (Time.unscaledTime - o._lastClockAt < 0.9f) return;
-                o._lastClockAt = Time.unscaledTime;
-                o._ringTarget = 1f;
-                o._pendingHide = false;
-                o._asleep = false;
+                if (Time.unscaledTime - overlay._lastClockAt < 0.9f) return;
+                overlay._lastClockAt = Time.unscaledTime;
+                overlay._ringTarget = 1f;
+                overlay._pendingHide = false;
+                overlay._asleep = false;
 
                 // Keeps the ring up while the clock plays. HideRing calls made before this time
                 // are deferred. ClockRoutine resets it to 0 when it finishes.
-                o._holdUntil = Time.unscaledTime + 2.1f;
+                overlay._holdUntil = Time.unscaledTime + 2.1f;
                 // A restart resets the hands, dial gears and scale, because ClockRoutine sets them
                 // at its start.
-                if (o._clockRoutine != null) o.StopCoroutine(o._clockRoutine);
-                o._clockRoutine = o.StartCoroutine(o.ClockRoutine());
+                if (overlay._clockRoutine != null) overlay.StopCoroutine(overlay._clockRoutine);
+                overlay._clockRoutine = overlay.StartCoroutine(overlay.ClockRoutine());
             }
             catch (System.Exception e) { Plugin.Logger.LogWarning("[DreamMachine] PlayClock 失败: " + e.Message); }
         }

@@ -57,10 +57,10 @@ public sealed class EnterDreamClawsOverlay : MonoBehaviour
     {
         try
         {
-            var i = Ensure();
-            if (i == null) return;
-            i._target = 1f;
-            i._asleep = false;
+            var overlay = Ensure();
+            if (overlay == null) return;
+            overlay._target = 1f;
+            overlay._asleep = false;
         }
         catch (System.Exception ex)
         {
@@ -84,12 +84,12 @@ public sealed class EnterDreamClawsOverlay : MonoBehaviour
     {
         try
         {
-            var i = Ensure();
-            if (i == null) return;
-            i._target = 1f;
-            i._lungeTimer = LungeSpan;
-            i._lunge = 1f;
-            i._asleep = false;
+            var overlay = Ensure();
+            if (overlay == null) return;
+            overlay._target = 1f;
+            overlay._lungeTimer = LungeSpan;
+            overlay._lunge = 1f;
+            overlay._asleep = false;
         }
         catch (System.Exception ex)
         {
@@ -214,8 +214,8 @@ public sealed class EnterDreamClawsOverlay : MonoBehaviour
                 _lunge = 0f;
             }
 
-            float hw = Screen.width;
-            float hh = Screen.height;
+            float w = Screen.width;
+            float h = Screen.height;
 
             for (int i = 0; i < _claws.Length; i++)
             {
@@ -232,7 +232,7 @@ public sealed class EnterDreamClawsOverlay : MonoBehaviour
                 // at local 0.5, so claws spring past their rest depth.
                 float eased = 1f + 2.70158f * u * u * u + 1.70158f * u * u;
 
-                float size = hh * c.Size;
+                float size = h * c.Size;
                 float endDepth = c.Depth + 0.115f * _lunge;
                 // A claw starts 0.62 claw heights outside the edge. Example at 1080 px: claw 0 is
                 // 669.6 px tall and rests 170.7 px in, and a full lunge adds about 77 px.
@@ -249,23 +249,23 @@ public sealed class EnterDreamClawsOverlay : MonoBehaviour
                 switch (c.Side)
                 {
                     case Edge.Left:
-                        pos = new Vector2(-hw * 0.5f + penetration + jx,
-                            (c.Along - 0.5f) * hh);
+                        pos = new Vector2(-w * 0.5f + penetration + jx,
+                            (c.Along - 0.5f) * h);
                         rot = -90f;
                         break;
                     case Edge.Right:
-                        pos = new Vector2(hw * 0.5f - penetration - jx,
-                            (c.Along - 0.5f) * hh);
+                        pos = new Vector2(w * 0.5f - penetration - jx,
+                            (c.Along - 0.5f) * h);
                         rot = 90f;
                         break;
                     case Edge.Top:
-                        pos = new Vector2((c.Along - 0.5f) * hw + jx,
-                            hh * 0.5f - penetration);
+                        pos = new Vector2((c.Along - 0.5f) * w + jx,
+                            h * 0.5f - penetration);
                         rot = 180f;
                         break;
                     default:
-                        pos = new Vector2((c.Along - 0.5f) * hw + jx,
-                            -hh * 0.5f + penetration);
+                        pos = new Vector2((c.Along - 0.5f) * w + jx,
+                            -h * 0.5f + penetration);
                         rot = 0f;
                         break;
                 }

@@ -49,11 +49,11 @@ public sealed class EnterDreamOverlay : MonoBehaviour
     {
         try
         {
-            var i = Ensure();
-            if (i == null) return;
-            i._pendingHide = false;
-            i._veilTarget = 1f;
-            i._asleep = false;
+            var overlay = Ensure();
+            if (overlay == null) return;
+            overlay._pendingHide = false;
+            overlay._veilTarget = 1f;
+            overlay._asleep = false;
         }
         catch (System.Exception ex)
         {
@@ -65,15 +65,15 @@ public sealed class EnterDreamOverlay : MonoBehaviour
     {
         try
         {
-            var i = _inst;
-            if (i == null) return;
+            var overlay = _inst;
+            if (overlay == null) return;
             // Deferred hide; Update applies it once the hold ends.
-            if (Time.unscaledTime < i._holdUntil)
+            if (Time.unscaledTime < overlay._holdUntil)
             {
-                i._pendingHide = true;
+                overlay._pendingHide = true;
                 return;
             }
-            i._veilTarget = 0f;
+            overlay._veilTarget = 0f;
         }
         catch (System.Exception ex)
         {
@@ -85,20 +85,20 @@ public sealed class EnterDreamOverlay : MonoBehaviour
     {
         try
         {
-            var i = Ensure();
-            if (i == null) return;
+            var overlay = Ensure();
+            if (overlay == null) return;
             // Without a face there is no smile, so the veil is neither raised nor held for one.
-            if (i._face == null || i._faceRect == null) return;
+            if (overlay._face == null || overlay._faceRect == null) return;
             // Plays within 0.6 s of the last smile are ignored rather than restarting it.
-            if (Time.unscaledTime - i._lastSmileAt < 0.6f) return;
-            i._lastSmileAt = Time.unscaledTime;
-            i._veilTarget = 1f;
-            i._pendingHide = false;
-            i._asleep = false;
+            if (Time.unscaledTime - overlay._lastSmileAt < 0.6f) return;
+            overlay._lastSmileAt = Time.unscaledTime;
+            overlay._veilTarget = 1f;
+            overlay._pendingHide = false;
+            overlay._asleep = false;
             // Holds the veil for 1.3 s, longer than the 1.07 s smile (0.10 + 0.42 + 0.55).
-            i._holdUntil = Time.unscaledTime + 1.3f;
-            if (i._smileRoutine != null) i.StopCoroutine(i._smileRoutine);
-            i._smileRoutine = i.StartCoroutine(i.SmileRoutine());
+            overlay._holdUntil = Time.unscaledTime + 1.3f;
+            if (overlay._smileRoutine != null) overlay.StopCoroutine(overlay._smileRoutine);
+            overlay._smileRoutine = overlay.StartCoroutine(overlay.SmileRoutine());
         }
         catch (System.Exception ex)
         {
