@@ -43,7 +43,7 @@ public class CardFxAnimator : MonoBehaviour
         CardFxKind? kind = null;
         foreach (Transform child in transform)
         {
-            if (!child.name.StartsWith("NFx_", StringComparison.Ordinal)) continue;
+            if (!child.name.StartsWith(CardFxPatch.LayerPrefix, StringComparison.Ordinal)) continue;
             RawImage img = child.GetComponent<RawImage>();
             if (img == null) continue;
 

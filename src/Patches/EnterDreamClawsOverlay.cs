@@ -135,7 +135,7 @@ public sealed class EnterDreamClawsOverlay : MonoBehaviour
         Init(2, Edge.Right, 0.295f, 0.58f, 0.25f, 0.12f, 5f, true);
         Init(3, Edge.Right, 0.72f, 0.45f, 0.21f, 0.34f, -4f, false);
         Init(4, Edge.Top, 0.28f, 0.52f, 0.235f, 0.06f, -3f, false);
-        Init(5, Edge.Top, 0.715f, 0.43f, 0.20f, LungeSpan, 3f, true);
+        Init(5, Edge.Top, 0.715f, 0.43f, 0.20f, 0.30f, 3f, true);
         Init(6, Edge.Bottom, 0.125f, 0.40f, 0.185f, 0.18f, 6f, true);
         Init(7, Edge.Bottom, 0.875f, 0.40f, 0.185f, 0.22f, -6f, false);
     }
