@@ -245,15 +245,14 @@ namespace NightmareClan.Plugin.Patches
                 }
             }
 
-            { float cs = h * 0.54f; 
-                // The clock is a square of 0.54 × screen height, so 583.2 px at h=1080.
-                if (_clockRoot != null) _clockRoot.sizeDelta = new Vector2(cs, cs);
-                if (_plate != null) _plate.rectTransform.sizeDelta = new Vector2(cs, cs);
-                if (_dial != null) _dial.rectTransform.sizeDelta = new Vector2(cs, cs);
-                for (int i = 0; i < _dialGears.Count; i++) { int r = _dialGears[i].Row; float cp = DialGears[r, 2] * cs; _dialGears[i].Rt.sizeDelta = new Vector2(cp, cp); _dialGears[i].Rt.anchoredPosition = new Vector2(DialGears[r, 0], -DialGears[r, 1]) * cs; }
-                if (_handHour != null) _handHour.sizeDelta = new Vector2(cs, cs);
-                if (_handMin != null) _handMin.sizeDelta = new Vector2(cs, cs);
-            }
+            float cs = h * 0.54f;
+            // The clock is a square of 0.54 × screen height, so 583.2 px at h=1080.
+            if (_clockRoot != null) _clockRoot.sizeDelta = new Vector2(cs, cs);
+            if (_plate != null) _plate.rectTransform.sizeDelta = new Vector2(cs, cs);
+            if (_dial != null) _dial.rectTransform.sizeDelta = new Vector2(cs, cs);
+            for (int i = 0; i < _dialGears.Count; i++) { int r = _dialGears[i].Row; float cp = DialGears[r, 2] * cs; _dialGears[i].Rt.sizeDelta = new Vector2(cp, cp); _dialGears[i].Rt.anchoredPosition = new Vector2(DialGears[r, 0], -DialGears[r, 1]) * cs; }
+            if (_handHour != null) _handHour.sizeDelta = new Vector2(cs, cs);
+            if (_handMin != null) _handMin.sizeDelta = new Vector2(cs, cs);
         }
 
         private void Update()
@@ -316,14 +315,13 @@ namespace NightmareClan.Plugin.Patches
                 // turns them clockwise.
                 float u = Mathf.Clamp01(t / windDur), e = u * u * (3f - 2f * u);
                 float deg = 360f * e;
-                { if (_handHour != null) _handHour.localRotation = Quaternion.Euler(0f, 0f, -deg);     
-                  if (_handMin  != null) _handMin.localRotation  = Quaternion.Euler(0f, 0f, -deg);
-                }
+                if (_handHour != null) _handHour.localRotation = Quaternion.Euler(0f, 0f, -deg);
+                if (_handMin  != null) _handMin.localRotation  = Quaternion.Euler(0f, 0f, -deg);
                 for (int i = 0; i < _dialGears.Count; i++) 
                 { var dg = _dialGears[i]; dg.Rt.localRotation = Quaternion.Euler(0f, 0f, dg.Phase * 41f + dg.Speed / 260f * deg);  }
                 // A fast flicker between 0.92 and 1.0 alpha.
                 SetClockAlpha(0.96f + 0.04f * Mathf.Sin(t * 34f));
-                {var popS = Mathf.Lerp(1.0f, 1.03f, e);  _clockRoot.localScale = new Vector3(popS, popS, 1f); }
+                var popS = Mathf.Lerp(1.0f, 1.03f, e); _clockRoot.localScale = new Vector3(popS, popS, 1f);
                 yield return null; t += Time.unscaledDeltaTime;
             }
 
@@ -337,7 +335,7 @@ namespace NightmareClan.Plugin.Patches
                 // to 1.12.
                 float u = Mathf.Clamp01(t / 0.55f), e = u * u;
                 SetClockAlpha(0.96f * (1f - e));
-                { var s = Mathf.Lerp(1.03f, 1.12f, e); _clockRoot.localScale = new Vector3(s, s, 1f); }
+                var s = Mathf.Lerp(1.03f, 1.12f, e); _clockRoot.localScale = new Vector3(s, s, 1f);
                 yield return null;
                 t += Time.unscaledDeltaTime;
             }
