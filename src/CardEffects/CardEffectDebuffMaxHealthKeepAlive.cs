@@ -39,9 +39,9 @@ namespace NightmareClan.Plugin.CardEffects
                 const int minHp = 1;
                 // Both max HP and current HP must stay at least 1. With max 10, HP 4 and amount 5:
                 // rooms are 9 and 3, so actual = 3.
-                int maxMaxHpRoom = Math.Max(target.GetMaxHP() - minHp, 0);
+                int maxHpRoom = Math.Max(target.GetMaxHP() - minHp, 0);
                 int hpRoom = Math.Max(target.GetHP() - minHp, 0);
-                int actual = Math.Min(amount, Math.Min(maxMaxHpRoom, hpRoom));
+                int actual = Math.Min(amount, Math.Min(maxHpRoom, hpRoom));
                 // Also reached when HP is already 1 or max HP is already 1.
                 if (actual <= 0)
                 {

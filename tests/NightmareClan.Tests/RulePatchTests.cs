@@ -16,7 +16,7 @@ public class RulePatchTests
     {
     }
 
-    // ---- job 15: trigger doubling on card text ----
+    // ---- trigger doubling on card text ----
 
     private static (int? value, bool modified) CardText(int bonus, params Elem[] elements)
     {
@@ -46,7 +46,7 @@ public class RulePatchTests
         Assert.Equal((expected, modified), CardText(bonus, elements));
     }
 
-    // ---- job 16: curse on Blight played ----
+    // ---- curse on Blight played ----
 
     private static void RegisterCurse(bool registered)
     {
@@ -112,7 +112,7 @@ public class RulePatchTests
         CharacterTriggerData.TriggerToLocalizationExpression.Remove(Curse + 1);
     }
 
-    // ---- job 17: starter deck purge ----
+    // ---- starter deck purge ----
 
     // Returns the ids of the deck's cards left after the game applies the relic's purge effects.
     private static string[] Purge(RelicEffectBase effect, string mainClass)
